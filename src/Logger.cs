@@ -1,0 +1,28 @@
+using System.IO;
+
+namespace svcChat
+{
+    public class Logger
+    {
+        StreamWriter sw;
+        FileStream f;
+
+        public Logger(string _filePath)
+        {
+            f = File.Open(_filePath, FileMode.OpenOrCreate);
+            sw = new StreamWriter(f);
+        }
+
+        public void WriteLine(string _msg)
+        {
+            sw.WriteLine(_msg);
+            sw.Flush();
+        }
+
+        public void Close()
+        {
+            if (sw != null) sw.Close();
+            if (f != null) f.Close();
+        }
+    }
+}
