@@ -9,7 +9,7 @@ namespace svcChat
 
         public Logger(string _filePath)
         {
-            f = File.Open(_filePath, FileMode.OpenOrCreate);
+            f = File.Open(_filePath, FileMode.Append);
             sw = new StreamWriter(f);
         }
 
