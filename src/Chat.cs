@@ -25,11 +25,15 @@ namespace svcChat
             catch { }
             try
             {
-                con = new ConHandler(Convert.ToInt32(ConfigurationManager.AppSettings["port"]));
+                con = new ConHandler(int.Parse(ConfigurationManager.AppSettings["port"]));
 
                 if (log != null) con.Log = log;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                if (log != null) log.WriteLine("ERROR: " + ex.Message);
+                throw;
+            }
         }
 
         protected override void OnStop()

@@ -24,7 +24,7 @@ namespace svcChat
             port = _port;
             tcpListener = new TcpListener(port);
             tcpListener.Start();
-            connections = new ArrayList();
+            connections = ArrayList.Synchronized(new ArrayList());
             ThreadStart ts = new ThreadStart(AcceptingSockets);
             awaiting = new Thread(ts);
             awaiting.Start();
@@ -57,13 +57,13 @@ namespace svcChat
             _msg = _msg.Replace("#MSG#", string.Empty);
             _msg = string.Format("{0} {1} {2}", "#MSG#", _nickNameSource + ": ", _msg);
 
-            foreach (Connection con in connections)
+            foreach (Connection con in connections.ToArray())
                 SendMessage(_msg, con);
         }
 
         public void Bye()
         {
-            foreach (Connection con in connections)
+            foreach (Connection con in connections.ToArray())
                 SendMessage("#BYE# " + con.NickName, con);
         }
         #endregion
@@ -145,12 +145,15 @@ namespace svcChat
 
                         string nickName = arrOfData[1];
 
-                        if (ExistsNickname(nickName))
-                            SendMessage("#NOTNICKNAME# " + nickName, _con);
-                        else
+                        lock (connections.SyncRoot)
                         {
-                            AddOrChangeNick(nickName, ref _con);
-                            SendUserListToEveryBody();
+                            if (ExistsNickname(nickName))
+                                SendMessage("#NOTNICKNAME# " + nickName, _con);
+                            else
+                            {
+                                AddOrChangeNick(nickName, ref _con);
+                                SendUserListToEveryBody();
+                            }
                         }
 
                         break;
@@ -192,7 +195,7 @@ namespace svcChat
         {
             string _msg = null;
 
-            foreach (Connection con in connections)
+            foreach (Connection con in connections.ToArray())
             {
                 if (con.IsConnected)
                 {
@@ -210,7 +213,7 @@ namespace svcChat
         {
             try
             {
-                foreach (Connection con in connections)
+                foreach (Connection con in connections.ToArray())
                     SendMessage("#USERLIST# " + GetCurrentUserList(), con);
             }
             catch (Exception ex)

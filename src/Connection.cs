@@ -32,8 +32,11 @@ namespace svcChat
 
         public void Send(string _msg)
         {
-            sw.WriteLine("{0}", _msg);
-            sw.Flush();
+            lock (sw)
+            {
+                sw.WriteLine("{0}", _msg);
+                sw.Flush();
+            }
         }
 
         public string ReadLine()

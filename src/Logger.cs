@@ -15,14 +15,20 @@ namespace svcChat
 
         public void WriteLine(string _msg)
         {
-            sw.WriteLine(_msg);
-            sw.Flush();
+            lock (sw)
+            {
+                sw.WriteLine(_msg);
+                sw.Flush();
+            }
         }
 
         public void Close()
         {
-            if (sw != null) sw.Close();
-            if (f != null) f.Close();
+            lock (sw)
+            {
+                if (sw != null) sw.Close();
+                if (f != null) f.Close();
+            }
         }
     }
 }

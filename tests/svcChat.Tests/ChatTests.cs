@@ -48,6 +48,36 @@ namespace svcChat.Tests
             }
         }
 
+        // EVERY MESSAGE OF ALICE REACHES BOB WHILE OTHER CLIENTS JOIN
+        // AND LEAVE ON THEIR OWN THREADS.
+
+        [Fact]
+        public void MsgReachesEveryBodyWhileOthersJoinAndLeave()
+        {
+            using (Service svc = new Service())
+            using (Client alice = svc.Join("alice"))
+            using (Client bob = svc.Join("bob"))
+            {
+                Thread comings = new Thread(() =>
+                {
+                    for (int i = 0; i < 300; i++)
+                        using (Client carol = svc.Connect())
+                            carol.Send("#JOIN# carol" + i + "\n#BYE#");
+                });
+                comings.Start();
+
+                for (int i = 0; i < 300; i++)
+                    alice.Send("#MSG# " + i);
+                comings.Join();
+                alice.Send("#MSG# end");
+
+                int count = 0;
+                for (string line = bob.Read(); !line.EndsWith(" end"); line = bob.Read())
+                    if (line.StartsWith("#MSG# ")) count++;
+                Assert.Equal(300, count);
+            }
+        }
+
         [Fact]
         public void ByeClosesTheClientAndSendsTheNewList()
         {
@@ -94,6 +124,24 @@ namespace svcChat.Tests
             }
         }
 
+        // A START THAT CAN'T LISTEN LOGS THE ERROR AND FAILS.
+
+        [Fact]
+        public void StartOnAPortInUseLogsTheErrorAndFails()
+        {
+            using (Service svc = new Service())
+            {
+                svc.Connect().Dispose();
+                svc.Stop();
+                TcpListener taken = new TcpListener(IPAddress.Any, svc.Port);
+                taken.Start();
+                svc.Start();
+                Assert.NotEqual(0, svc.End());
+                taken.Stop();
+                Assert.Contains("ERROR: Address already in use", File.ReadAllLines(svc.LogPath));
+            }
+        }
+
         [Fact]
         public void InstallutilRunsInstaller1()
         {
@@ -131,7 +179,7 @@ namespace svcChat.Tests
         class Service : IDisposable
         {
             readonly string dir = Directory.CreateTempSubdirectory("svcChat").FullName;
-            readonly int port;
+            public readonly int Port;
             Process mono;
 
             public string LogPath
@@ -143,12 +191,12 @@ namespace svcChat.Tests
             {
                 TcpListener free = new TcpListener(IPAddress.Loopback, 0);
                 free.Start();
-                port = ((IPEndPoint)free.LocalEndpoint).Port;
+                Port = ((IPEndPoint)free.LocalEndpoint).Port;
                 free.Stop();
 
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "svcChat.exe"), Path.Combine(dir, "svcChat.exe"));
                 File.WriteAllText(Path.Combine(dir, "svcChat.exe.config"),
-                    "<configuration><appSettings><add key=\"port\" value=\"" + port + "\" />" +
+                    "<configuration><appSettings><add key=\"port\" value=\"" + Port + "\" />" +
                     "<add key=\"logFilePath\" value=\"svcChat.log\" /></appSettings></configuration>");
                 Start();
             }
@@ -170,15 +218,24 @@ namespace svcChat.Tests
                 if (mono == null) return;
                 Thread.Sleep(300);
                 Run("kill", mono.Id.ToString());
+                End();
+            }
+
+            // AWAITS THE END OF mono-service AND GIVES ITS EXIT CODE.
+
+            public int End()
+            {
                 Assert.True(mono.WaitForExit(10000), "mono-service did not end");
+                int code = mono.ExitCode;
                 mono = null;
+                return code;
             }
 
             public Client Connect()
             {
                 for (int i = 0; ; i++)
                 {
-                    try { return new Client(port); }
+                    try { return new Client(Port); }
                     catch (SocketException) when (i < 100) { Thread.Sleep(100); }
                 }
             }
