@@ -41,8 +41,7 @@ namespace svcChat
 
         public string ReadLine()
         {
-            string result = sr.ReadLine();
-            return result;
+            return sr.ReadLine();
         }
 
         public void Dispose()
